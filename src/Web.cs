@@ -17,7 +17,7 @@ using System.Text;
 
 namespace HttpTools
 {
-	class Web
+	public class Web
 	{
 		/// <summary>
 		/// Sent as User-Agent by every request in this class, so servers see a desktop browser
