@@ -52,11 +52,12 @@ namespace HttpTools
             foreach (string heads1 in heads)
             {
                 // A line is used only if it holds a colon, so a request line such as "GET /
-                // HTTP/1.1" is ignored. Any line whose text contains "content-length",
-                // "connection" or "cookie" anywhere, value included and in any case, is skipped:
-                // the first two are set by HttpWebRequest itself, and cookies go through the
-                // container.
-                if (heads1.Split(':').Length > 1 && !heads1.ToLower().Contains("content-length") && !heads1.ToLower().Contains("connection") && !heads1.ToLower().Contains("cookie"))
+                // HTTP/1.1" is ignored, and only if a name comes before it, so a pseudo-header
+                // such as ":authority: host" is ignored too. Any line whose text contains
+                // "content-length", "connection" or "cookie" anywhere, value included and in any
+                // case, is skipped: the first two are set by HttpWebRequest itself, and cookies go
+                // through the container.
+                if (heads1.Split(':').Length > 1 && heads1.Split(':')[0].Trim(' ', '\r', '\n', '\t').Length > 0 && !heads1.ToLower().Contains("content-length") && !heads1.ToLower().Contains("connection") && !heads1.ToLower().Contains("cookie"))
                 {
 
                     // Only the text before the first colon is the name; it is normalised so the
@@ -202,6 +203,12 @@ namespace HttpTools
             var cookiearray = cookiestr.Split(';');
             foreach (var cookie in cookiearray)
             {
+                // Empty segments, from a trailing ';' or a missing Cookie line, are skipped
+                // because they cannot form a Cookie.
+                if (string.IsNullOrEmpty(cookie))
+                {
+                    continue;
+                }
                 var i = Array.IndexOf(cookiearray, cookie);  //数组下标
                 var ass1 = cookie.Split('=')[0].Trim();
                 var ass2 = cookie.Substring(cookie.IndexOf('=') + 1).Trim(' ', '\r', '\n', '\t');
@@ -220,11 +227,11 @@ namespace HttpTools
             {
                 // A value containing a comma is URL-encoded whole, so "x,y" becomes "x%2cy",
                 // because CookieContainer rejects a raw comma in a value. Each cookie is bound to
-                // the request's host and expires twelve hours from now.
+                // the request's host name, without its port, and expires twelve hours from now.
                 if (dic[s].Contains(","))
-                    cookieContainer.Add(new Cookie(s, HttpUtility.UrlEncode(dic[s])) { Domain = http.Host, Expires = DateTime.Now.AddHours(12)}); 
+                    cookieContainer.Add(new Cookie(s, HttpUtility.UrlEncode(dic[s])) { Domain = http.RequestUri.Host, Expires = DateTime.Now.AddHours(12)}); 
                 else
-                    cookieContainer.Add(new Cookie(s, dic[s]) { Domain = http.Host, Expires = DateTime.Now.AddHours(12) }); 
+                    cookieContainer.Add(new Cookie(s, dic[s]) { Domain = http.RequestUri.Host, Expires = DateTime.Now.AddHours(12) }); 
             }
             http.CookieContainer = cookieContainer;
 
@@ -418,7 +425,7 @@ namespace HttpTools
 
                 // Duplicates are not filtered; each pair is added in header order. cookieContainer
                 // must not be null, as no replacement is made here.
-                cookieContainer.Add(new Cookie(cookiekey, cookievalue) { Domain = http.Host});
+                cookieContainer.Add(new Cookie(cookiekey, cookievalue) { Domain = http.RequestUri.Host});
             }
 
             return getPostResponse(http, payload);
@@ -635,7 +642,7 @@ namespace HttpTools
 
                 foreach (CookieCollection colCookies in lstCookieCol.Values)
                     foreach (Cookie c in colCookies)
-                        if (c.Name.ToLower() == key)
+                        if (c.Name.ToLower() == key.ToLower())
                         {
                             return c.Value;
                         }

@@ -53,17 +53,21 @@ namespace HttpTools
 			request.UserAgent = DefaultUserAgent;
 			try
 			{
-				HttpWebResponse response = request.GetResponse() as HttpWebResponse;
+				using (HttpWebResponse response = request.GetResponse() as HttpWebResponse)
 				if (response != null)
 				{
 					Stream s = response.GetResponseStream();
 					// Decodes the image first, so a reply that is not an image throws and the
 					// method returns null.
-					Image bitImage = Image.FromStream(s);
-					MemoryStream m = new MemoryStream();
-					// Re-encodes the image as JPEG whatever format the server sent.
-					bitImage.Save(m, System.Drawing.Imaging.ImageFormat.Jpeg);
-					return m;
+					using (Image bitImage = Image.FromStream(s))
+					{
+						MemoryStream m = new MemoryStream();
+						// Re-encodes the image as JPEG whatever format the server sent, and
+						// rewinds, so the caller reads from the first byte.
+						bitImage.Save(m, System.Drawing.Imaging.ImageFormat.Jpeg);
+						m.Position = 0;
+						return m;
+					}
 				}
 
 			}
@@ -175,26 +179,28 @@ namespace HttpTools
 				if (response != null)
 				{
 					Stream s = response.GetResponseStream();
-					BinaryReader reader = new BinaryReader(s, Encoding.UTF8);
+					using (BinaryReader reader = new BinaryReader(s, Encoding.UTF8))
 					// FileMode.Create overwrites any existing file at filepath.
-					FileStream fs = new FileStream(filepath, FileMode.Create);
-					BinaryWriter bw = new BinaryWriter(fs, Encoding.UTF8);
-					// Copies the body in chunks of up to 1024 bytes. ReadBytes returns an empty
-					// array at end of stream, and that ends the loop.
-					while (true)
+					using (FileStream fs = new FileStream(filepath, FileMode.Create))
 					{
-						byte[] bytes = reader.ReadBytes(1024);
-						if (bytes == null || bytes.Length == 0)
+						BinaryWriter bw = new BinaryWriter(fs, Encoding.UTF8);
+						// Copies the body in chunks of up to 1024 bytes. ReadBytes returns an empty
+						// array at end of stream, and that ends the loop.
+						while (true)
 						{
-							break;
+							byte[] bytes = reader.ReadBytes(1024);
+							if (bytes == null || bytes.Length == 0)
+							{
+								break;
+							}
+							bw.Write(bytes);
 						}
-						bw.Write(bytes);
+						bw.Flush();
+						bw.Close();
+						// Reports true once any response body has been written, whatever its HTTP
+						// status.
+						return true;
 					}
-					bw.Flush();
-					bw.Close();
-					// Reports true once any response body has been written, whatever its HTTP
-					// status.
-					return true;
 				}
 			}
 			catch (Exception ex)
@@ -215,9 +221,9 @@ namespace HttpTools
 			try
 			{
 				HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-				// Only status 301 replaces the result. Any other status, or an exception, returns
-				// the input URL unchanged.
-				if (response.StatusCode == HttpStatusCode.MovedPermanently)
+				// Only status 301 or 302 replaces the result. Any other status, or an exception,
+				// returns the input URL unchanged.
+				if (response.StatusCode == HttpStatusCode.MovedPermanently || response.StatusCode == HttpStatusCode.Found)
 				{
 					String realGoodUrl = response.Headers["Location"];
 					location_URL = realGoodUrl;
@@ -263,9 +269,8 @@ namespace HttpTools
 				try
 				{
 					Stream s = response.GetResponseStream();
-					StreamReader reader = new StreamReader(s, Encoding.UTF8);
-
-					return reader.ReadToEnd();
+					using (StreamReader reader = new StreamReader(s, Encoding.UTF8))
+						return reader.ReadToEnd();
 				}
 				catch (Exception ex)
 				{
@@ -304,9 +309,8 @@ namespace HttpTools
 				try
 				{
 					Stream s = response.GetResponseStream();
-					StreamReader reader = new StreamReader(s, Encoding.UTF8);
-
-					return reader.ReadToEnd();
+					using (StreamReader reader = new StreamReader(s, Encoding.UTF8))
+						return reader.ReadToEnd();
 				}
 				catch (Exception ex)
 				{
@@ -345,9 +349,8 @@ namespace HttpTools
 				try
 				{
 					Stream s = response.GetResponseStream();
-					StreamReader reader = new StreamReader(s, Encoding.UTF8);
-
-					return reader.ReadToEnd();
+					using (StreamReader reader = new StreamReader(s, Encoding.UTF8))
+						return reader.ReadToEnd();
 				}
 				catch (Exception ex)
 				{
@@ -394,13 +397,13 @@ namespace HttpTools
 					if ("gzip".Equals(response.ContentEncoding))
 					{
 						System.IO.Compression.GZipStream gzipStream = new System.IO.Compression.GZipStream(s, System.IO.Compression.CompressionMode.Decompress);  //解压缩
-						StreamReader readerInflate = new StreamReader(gzipStream, Encoding.UTF8);
-						return readerInflate.ReadToEnd();
+						using (StreamReader readerInflate = new StreamReader(gzipStream, Encoding.UTF8))
+							return readerInflate.ReadToEnd();
 					}
 					else
 					{
-						StreamReader reader = new StreamReader(s, Encoding.UTF8);
-						return reader.ReadToEnd();
+						using (StreamReader reader = new StreamReader(s, Encoding.UTF8))
+							return reader.ReadToEnd();
 					}
 				}
 				catch (Exception ex)
@@ -465,9 +468,11 @@ namespace HttpTools
 					Stream s = response.GetResponseStream();
 					// No encoding is given, so StreamReader reads as UTF-8 unless the body starts
 					// with a byte order mark.
-					StreamReader reader = new StreamReader(s);
-					var v = reader.ReadToEnd();
-					return v != null ? v : "";
+					using (StreamReader reader = new StreamReader(s))
+					{
+						var v = reader.ReadToEnd();
+						return v != null ? v : "";
+					}
 				}
 			}
 			catch (Exception ex)

@@ -19,7 +19,7 @@ namespace HttpTools.Tests
 
         public EchoServerFixture()
         {
-            // The Web helpers leave their responses open; under Mono the default of two
+            // downloadImage(url, cookie) leaves its response open; under Mono the default of two
             // connections per host would then stall later requests.
             ServicePointManager.DefaultConnectionLimit = 64;
             var port = FreePort();
@@ -92,9 +92,10 @@ namespace HttpTools.Tests
         }
 
         [Fact]
-        public void Get302URlGivesTheLocationOfA301Only()
+        public void Get302URlGivesTheLocationOfA301Or302Only()
         {
             Assert.Equal("http://shop.test/new", Web.get302URl(root + "/old?status=301&location=http://shop.test/new"));
+            Assert.Equal("http://shop.test/found", Web.get302URl(root + "/old?status=302&location=http://shop.test/found"));
             Assert.Equal(root + "/same", Web.get302URl(root + "/same"));
         }
 
@@ -104,12 +105,19 @@ namespace HttpTools.Tests
             using (var jpeg = Web.downloadImage(root + "/image?w=40&h=30"))
             using (var image = Image.FromStream(new MemoryStream(jpeg.ToArray())))
             {
+                Assert.Equal(new byte[] { 0xFF, 0xD8 }, new BinaryReader(jpeg).ReadBytes(2));
                 Assert.Equal(ImageFormat.Jpeg.Guid, image.RawFormat.Guid);
                 Assert.Equal(new Size(40, 30), image.Size);
             }
             using (var image = Web.downloadImage(root + "/image?w=20&h=10", "sid=6"))
                 Assert.Equal(new Size(20, 10), image.Size);
             Assert.Null(Web.downloadImage(root + "/text"));
+            // Through a host allowing one connection, the second download waits for the first
+            // to release it.
+            var single = root.Replace("127.0.0.1", "localhost");
+            ServicePointManager.FindServicePoint(new Uri(single)).ConnectionLimit = 1;
+            Assert.NotNull(Web.downloadImage(single + "/image?w=4&h=3"));
+            Assert.NotNull(Web.downloadImage(single + "/image?w=4&h=3"));
             Assert.Null(Web.downloadImage(root + "/text", null));
         }
 
@@ -117,8 +125,8 @@ namespace HttpTools.Tests
         public void UseCookieRequestSendsPastedHeadersAndKeepsServerCookies()
         {
             var cookies = new CookieContainer();
-            var http = (HttpWebRequest)WebRequest.Create("http://shop.test/orders");
-            HttpWeb.UseCookieRequest(http, cookies, "User-Agent: UA/2\r\nX-Shop: 7\r\nCookie: a=1; b=x,y\r\n");
+            var http = (HttpWebRequest)WebRequest.Create("http://shop.test:8081/orders");
+            HttpWeb.UseCookieRequest(http, cookies, "User-Agent: UA/2\r\nX-Shop: 7\r\nCookie: a=1; b=x,y;\r\n");
             var echo = JObject.Parse(HttpWeb.getResponseText(http, Encoding.UTF8).Item1);
             Assert.Equal("UA/2", (string)echo["headers"]["User-Agent"]);
             Assert.Equal("7", (string)echo["headers"]["X-Shop"]);
@@ -127,7 +135,7 @@ namespace HttpTools.Tests
             Assert.Contains(HttpWeb.GetAllCookies(cookies), c => c.Name == "served");
 
             var failing = (HttpWebRequest)WebRequest.Create("http://shop.test/missing?status=500");
-            HttpWeb.UseCookieRequest(failing, new CookieContainer(), "Cookie: a=1\r\n");
+            HttpWeb.UseCookieRequest(failing, new CookieContainer(), "Accept: */*\r\n");
             Assert.Equal("{code:\"Error\"}", HttpWeb.getResponseText(failing, Encoding.UTF8).Item1);
         }
 
@@ -135,7 +143,7 @@ namespace HttpTools.Tests
         public void UseCookieResponsePostsTheBodyAndReadsTheReply()
         {
             Func<string, HttpWebResponse> send = payload => HttpWeb.UseCookieResponse(
-                (HttpWebRequest)WebRequest.Create("http://shop.test/cart"), new CookieContainer(),
+                (HttpWebRequest)WebRequest.Create("http://shop.test:8081/cart"), new CookieContainer(),
                 "Content-Type: application/json\r\nCookie: a=1; b=2;\r\n", payload);
 
             var echo = HttpWeb.deserilizeJObject(send("{\"item\":\"café €\"}"));
