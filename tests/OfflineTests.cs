@@ -15,7 +15,8 @@ namespace HttpTools.Tests
         {
             var http = (HttpWebRequest)WebRequest.Create("http://shop.test/");
             var container = new CookieContainer();
-            HttpWeb.SetHttpHeaders("GET / HTTP/1.1\r\n:authority: shop.test\r\n:method: GET\r\nHost: shop.test\r\nConnection: keep-alive\r\nuser-agent: UA/1\r\n" +
+            HttpWeb.SetHttpHeaders("GET / HTTP/1.1\r\n:authority: shop.test\r\n:method: GET\r\n" +
+                "Host: shop.test\r\nConnection: keep-alive\r\nuser-agent: UA/1\r\n" +
                 "Referer: http://shop.test/home\r\nAccept: text/html\r\nContent-Type: application/json\r\n" +
                 "x-requested-with: XMLHttpRequest\r\nCookie: a=1\r\nContent-Length: 12\r\n" +
                 "If-Modified-Since: Sat, 01 Jan 2000 00:00:00 GMT\r\n", http, container);
