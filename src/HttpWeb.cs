@@ -49,7 +49,7 @@ namespace HttpTools
             // Splits on '\n' only; the '\r' left over from CRLF text is trimmed from each name and
             // value below.
             var heads = requestHeaders.Split('\n');//按行分离
-            foreach (string heads1 in heads)
+            foreach (string headerLine in heads)
             {
                 // A line is used only if it holds a colon, so a request line such as "GET /
                 // HTTP/1.1" is ignored, and only if a name comes before it, so a pseudo-header
@@ -57,13 +57,13 @@ namespace HttpTools
                 // "content-length", "connection" or "cookie" anywhere, value included and in any
                 // case, is skipped: the first two are set by HttpWebRequest itself, and cookies go
                 // through the container.
-                if (heads1.Split(':').Length > 1 && heads1.Split(':')[0].Trim(' ', '\r', '\n', '\t').Length > 0 && !heads1.ToLower().Contains("content-length") && !heads1.ToLower().Contains("connection") && !heads1.ToLower().Contains("cookie"))
+                if (headerLine.Split(':').Length > 1 && headerLine.Split(':')[0].Trim(' ', '\r', '\n', '\t').Length > 0 && !headerLine.ToLower().Contains("content-length") && !headerLine.ToLower().Contains("connection") && !headerLine.ToLower().Contains("cookie"))
                 {
 
                     // Only the text before the first colon is the name; it is normalised so the
                     // switch matches in any case, for example "user-agent" becomes "User-Agent".
-                    var head = toCamelCase(heads1.Split(':')[0].Trim(' ', '\r', '\n', '\t'), '-'); //报文头名转驼峰法
-                    var value = heads1.Substring(heads1.IndexOf(':') + 1).Trim(' ', '\r', '\n', '\t'); //去除前后多余空格
+                    var head = toCamelCase(headerLine.Split(':')[0].Trim(' ', '\r', '\n', '\t'), '-'); //报文头名转驼峰法
+                    var value = headerLine.Substring(headerLine.IndexOf(':') + 1).Trim(' ', '\r', '\n', '\t'); //去除前后多余空格
                     // Restricted headers must be set through their properties, because Headers.Add
                     // throws for them; Host and Expect are dropped so the request uses its own
                     // values.
@@ -210,20 +210,20 @@ namespace HttpTools
                     continue;
                 }
                 var i = Array.IndexOf(cookiearray, cookie);  //数组下标
-                var ass1 = cookie.Split('=')[0].Trim();
-                var ass2 = cookie.Substring(cookie.IndexOf('=') + 1).Trim(' ', '\r', '\n', '\t');
+                var cookieName = cookie.Split('=')[0].Trim();
+                var cookieValue = cookie.Substring(cookie.IndexOf('=') + 1).Trim(' ', '\r', '\n', '\t');
 
 
                 // Here the first occurrence of a name wins, unlike GetValueByCookieName: "a=1;
                 // a=2" stores a=1.
-                if (!dic.Keys.Contains(ass1)) dic.Add(ass1, ass2);
+                if (!dic.Keys.Contains(cookieName)) dic.Add(cookieName, cookieValue);
             }
             // Cookies are added to the container in name order rather than header order.
-            var result1 = from objDic in dic
-                          orderby objDic.Key
-                          select objDic.Key; 
+            var cookieNames = from objDic in dic
+                              orderby objDic.Key
+                              select objDic.Key; 
 
-            foreach (var s in result1)
+            foreach (var s in cookieNames)
             {
                 // A value containing a comma is URL-encoded whole, so "x,y" becomes "x%2cy",
                 // because CookieContainer rejects a raw comma in a value. Each cookie is bound to
@@ -522,8 +522,8 @@ namespace HttpTools
         public static string deserilizeString(object obj)
         {
             var json_serializer = new JavaScriptSerializer();
-            var json_dictionary = json_serializer.Serialize(obj);
-            return json_dictionary;
+            var json = json_serializer.Serialize(obj);
+            return json;
         }
 
         /// <summary>
@@ -541,8 +541,8 @@ namespace HttpTools
         public static string serializerJson(object o)
         {
             var json_serializer = new JavaScriptSerializer();
-            var json_dictionary = json_serializer.Serialize(o);
-            return json_dictionary;
+            var json = json_serializer.Serialize(o);
+            return json;
         }
 
         /// <summary>
