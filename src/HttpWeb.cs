@@ -209,7 +209,6 @@ namespace HttpTools
                 {
                     continue;
                 }
-                var i = Array.IndexOf(cookiearray, cookie);  //数组下标
                 var cookieName = cookie.Split('=')[0].Trim();
                 var cookieValue = cookie.Substring(cookie.IndexOf('=') + 1).Trim(' ', '\r', '\n', '\t');
 
@@ -262,12 +261,10 @@ namespace HttpTools
             // both give "Content-Type".
             s = s.ToLower();
             var list = new List<string>();
-            var sb = new StringBuilder(s.Split(c).Count());
             // Each segment's first character is uppercased, so every segment must be non-empty:
             // "a--b" or a trailing separator makes s1[0] throw.
             foreach (string s1 in s.Split(c))
             {
-                sb.Append(s1[0].ToString().ToUpper() + s1.Substring(1));
                 list.Add(s1[0].ToString().ToUpper() + s1.Substring(1));
             }
              
@@ -417,7 +414,6 @@ namespace HttpTools
                 {
                     continue;
                 }
-                var i = Array.IndexOf(cookiearray, cookie); //数组下标
                 var cookiekey = cookie.Split('=')[0].Trim(); //获取cookie键
                 // Commas become uppercase "%2C" here, unlike the UrlEncode output in
                 // UseCookieRequest; no expiry is set, so these are session cookies.
@@ -585,7 +581,7 @@ namespace HttpTools
             now = now.ToUniversalTime();
             long nowTicks = now.Ticks;
             long SinceTicks = 621355968000000000;
-            long SinceDiff = (long)(nowTicks - SinceTicks);
+            long SinceDiff = nowTicks - SinceTicks;
 
             return (SinceDiff / 10000000).ToString();
         }
@@ -597,7 +593,7 @@ namespace HttpTools
             now = now.ToUniversalTime();
             long nowTicks = now.Ticks;
             long SinceTicks = 621355968000000000;
-            long SinceDiff = (long)(nowTicks - SinceTicks);
+            long SinceDiff = nowTicks - SinceTicks;
             // len picks the unit through the divisor 10^(17-len): len 10 divides by 10^7 and gives
             // seconds, len 13 divides by 10^4 and gives milliseconds.
             return (SinceDiff / Convert.ToInt32(Math.Pow(10, 18 - len - 1))).ToString();
@@ -613,7 +609,7 @@ namespace HttpTools
             now = now.ToUniversalTime();
             long nowTicks = now.Ticks;
             long SinceTicks = 621355968000000000;
-            long SinceDiff = (long)(nowTicks - SinceTicks);
+            long SinceDiff = nowTicks - SinceTicks;
             // Returns the raw difference in 100 ns ticks, with no division.
             return SinceDiff.ToString();
         }

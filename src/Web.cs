@@ -146,7 +146,7 @@ namespace HttpTools
 			request.Referer = "https://sycm.taobao.com/ipoll/visitor.htm";
 			if (postdata != null)
 			{
-				byte[] data = Encoding.GetEncoding("utf-8").GetBytes(postdata.ToString());
+				byte[] data = Encoding.GetEncoding("utf-8").GetBytes(postdata);
 				try
 				{
 					using (Stream stream = request.GetRequestStream())
@@ -225,8 +225,7 @@ namespace HttpTools
 				// returns the input URL unchanged.
 				if (response.StatusCode == HttpStatusCode.MovedPermanently || response.StatusCode == HttpStatusCode.Found)
 				{
-					String realGoodUrl = response.Headers["Location"];
-					location_URL = realGoodUrl;
+					location_URL = response.Headers["Location"];
 				}
 				response.Close();
 			}
@@ -435,7 +434,7 @@ namespace HttpTools
 			request.Referer = "https://sycm.taobao.com/ipoll/visitor.htm";
 			if (postdata != null)
 			{
-				byte[] data = Encoding.GetEncoding("utf-8").GetBytes(postdata.ToString());
+				byte[] data = Encoding.GetEncoding("utf-8").GetBytes(postdata);
 				try
 				{
 					using (Stream stream = request.GetRequestStream())
