@@ -583,7 +583,7 @@ namespace HttpTools
             long SinceTicks = 621355968000000000;
             long SinceDiff = nowTicks - SinceTicks;
 
-            return (SinceDiff / 10000000).ToString();
+            return (SinceDiff / TimeSpan.TicksPerSecond).ToString();
         }
 
 
